@@ -873,11 +873,11 @@ namespace BelnoLor {
             for (int i = 0, rank = rankItems.Count; i < rank; i++) {
                 var item = rankItems[i];
                 long playerKey = new PlayerKey(sid, item.pid);
-                if (type == RankType.Chapter)
+                if (type == RankType.Guild)
                     playerKey = new PlayerKey(item.sid, item.pid);
 
                 BelnoLorPlayer player = BelnoLorPlayer.GetPlayer(playerKey);
-                if (player != null && type != RankType.Chapter) {
+                if (player != null && type != RankType.Guild) {
                     playerRankInfos.Add(
                         new PlayerRankData(
                             new PlayerInfoTeam() {
@@ -893,7 +893,7 @@ namespace BelnoLor {
                     var querPlayerData = await Game.GameServiceBase.DataStorage.QueryPlayer(playerKey, null);
                     if (querPlayerData != null && item != null) {
                         string name = querPlayerData.info.name;
-                        if (type == RankType.Chapter) name = item.name;
+                        if (type == RankType.Guild) name = item.name;
                         playerRankInfos.Add(
                             new PlayerRankData(
                                 new PlayerInfoTeam {
