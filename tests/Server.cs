@@ -17,7 +17,7 @@ namespace Tests
     /// </summary>
     static class Server
     {
-        public const int Port = 19000;
+        public static readonly int Port = 19000 + Environment.ProcessId % 1000;
         public static readonly string Db = Environment.GetEnvironmentVariable("BELNOLOR_DB") ?? "Server=localhost;User ID=belnolor;Password=belnolor;Database=belnolor";
         public static readonly string Root;
         public static readonly PribeFen Service;
