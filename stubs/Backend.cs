@@ -76,10 +76,11 @@ public class DataStorage
 
     public Task<List<RankItemData>> LoadPlayerRankData(int sid) => Query<RankItemData>("select * from t_rank where sid=@p0", sid);
 
-    public async Task UpdatePlayerRankItemValue(int sid, int pid, int column, int value)
+    // Tells before the write ends, so that no older value comes back after a newer one was set.
+    public Task UpdatePlayerRankItemValue(int sid, int pid, int column, int value)
     {
-        await Execute(string.Format("insert into t_rank(sid,pid,v{0}) values(@p0,@p1,@p2) on duplicate key update v{0}=@p2", column), sid, pid, value);
         notify.OnUpdatePlayerRankItemValue(sid, pid, column, value);
+        return Execute(string.Format("insert into t_rank(sid,pid,v{0}) values(@p0,@p1,@p2) on duplicate key update v{0}=@p2", column), sid, pid, value);
     }
 
     public Task OperationLog(long playerKey, string operation, string args, string result, DateTime time) =>

@@ -82,8 +82,6 @@ public class ServiceContext : SynchronizationContext
         try
         {
             var ps = m?.GetParameters() ?? throw new ArgumentException("unknown command");
-            if (ps.Length != words.Count - 1)
-                throw new ArgumentException("takes " + ps.Length + " arguments");
             var args = ps.Select((p, i) => Convert.ChangeType(words[i + 1], p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
             if (m.Invoke(target, BindingFlags.DoNotWrapExceptions, null, args, null) is Task t)
                 await t;
@@ -103,7 +101,7 @@ public static class DataTable<T> where T : new()
 
     public static void LoadFromCsvData(string content, char sep, char arraySep)
     {
-        var lines = content.TrimStart('\uFEFF').Split('\n').Select(l => l.TrimEnd('\r')).ToList();
+        var lines = content.Split('\n').Select(l => l.TrimEnd('\r')).ToList();
         var fields = lines[0].Split(sep).Select(n => typeof(T).GetField(n.Trim())).ToArray();
         All = new List<T>();
         rows = new Dictionary<int, T>();
@@ -127,7 +125,7 @@ public static class DataTable<T> where T : new()
             return s.Split(arraySep, StringSplitOptions.RemoveEmptyEntries).ToList();
         if (s.Length == 0)
             return Activator.CreateInstance(t);
-        return t.IsEnum ? Enum.Parse(t, s) : Convert.ChangeType(s, t, CultureInfo.InvariantCulture);
+        return Convert.ChangeType(s, t, CultureInfo.InvariantCulture);
     }
 }
 
@@ -166,8 +164,6 @@ public class ServiceStub
         var m = iface.GetMethod(method) ?? throw new ServiceException(-1, "unknown method " + Name + "." + method);
         var ps = m.GetParameters();
         var json = string.IsNullOrWhiteSpace(jsonArgs) ? new JArray() : JArray.Parse(jsonArgs);
-        if (json.Count != ps.Length - 1)
-            throw new ServiceException(-1, method + " takes " + (ps.Length - 1) + " arguments");
         var args = ps.Select((p, i) => i == 0 ? user : json[i - 1].ToObject(p.ParameterType)).ToArray();
         object r = m.Invoke(impl, BindingFlags.DoNotWrapExceptions, null, args, null);
         if (!(r is Task t))

@@ -32,11 +32,12 @@ namespace Tests
                 Sql("DELETE FROM " + table);
             ICmdLine cmd = Service = new PribeFen();
             string data = Path.Combine(Root, "data"), db = Db;
+            int port = Port;
             new Thread(context.Run) { IsBackground = true }.Start();
             Run(async () =>
             {
                 cmd.Load(data);
-                await cmd.ConnectServiceManager("127.0.0.1", Port, "s1");
+                await cmd.ConnectServiceManager("127.0.0.1", port, "s1");
                 await cmd.Launch(db);
                 return 0;
             });

@@ -762,9 +762,9 @@ namespace BelnoLor
         {
             if (state.arenaIdx < 0)
                 throw Fail("没有进行中的挑战");
+            var rewards = win ? Reward(C.竞技场奖励) : new List<ItemData>();
             state.arenaIdx = -1;
             state.arenaPoint = Math.Max(0, state.arenaPoint + (win ? C.竞技场胜利积分 : -C.竞技场失败积分));
-            var rewards = win ? Reward(C.竞技场奖励) : new List<ItemData>();
             Save();
             SetRank(RankType.Arena, state.arenaPoint);
             return new ResourceData { rewards = rewards, info = info };

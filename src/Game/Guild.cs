@@ -23,6 +23,7 @@ namespace BelnoLor
         }
 
         static List<Guild> guilds = new List<Guild>();
+        static Task saving = Task.CompletedTask;
         Store store;
         HashSet<long> lobby = new HashSet<long>();
 
@@ -45,7 +46,8 @@ namespace BelnoLor
 
         public void Save()
         {
-            Game.DatabaseMysql.ExecuteSQLAsync("REPLACE INTO t_guild (id, name, data) VALUES (@p0, @p1, @p2);", store.data.id, store.data.name, JSON.Serialize(store));
+            string json = JSON.Serialize(store);
+            saving = saving.ContinueWith(_ => Game.DatabaseMysql.ExecuteSQLAsync("REPLACE INTO t_guild (id, name, data) VALUES (@p0, @p1, @p2);", store.data.id, store.data.name, json)).Unwrap();
         }
 
         void AddLog(string content)
