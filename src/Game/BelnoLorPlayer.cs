@@ -444,6 +444,8 @@ namespace BelnoLor
         #region 仓库 商店 扭蛋 时装
         public bool Foldedcapacity(int type)
         {
+            if (type != (int)FoldedType.Item && type != (int)FoldedType.Equip)
+                throw Fail("invalid type");
             Pay(0, C.仓库扩展钻石);
             state.capacity[type] += C.仓库扩展数量;
             Save();
@@ -456,9 +458,10 @@ namespace BelnoLor
             var cls = DataTable<ItemClassData>.Get(id);
             if (item == null || cls == null || string.IsNullOrEmpty(cls.use))
                 throw Fail("不可使用");
+            Pay(0, 0, cls.use);
             if (--item.count == 0)
                 Items.Remove(item);
-            Pay(0, 0, cls.use);
+            Save();
             return true;
         }
 
@@ -475,11 +478,12 @@ namespace BelnoLor
             else
             {
                 var item = Items.FirstOrDefault(e => e.id == id);
-                if (count <= 0 || item == null || item.count < count)
+                var cls = DataTable<ItemClassData>.Get(id);
+                if (count <= 0 || item == null || cls == null || item.count < count)
                     throw Fail("数量不足");
                 if ((item.count -= count) == 0)
                     Items.Remove(item);
-                info.money += DataTable<ItemClassData>.Get(id).price * count;
+                info.money += cls.price * count;
             }
             Save();
             return true;
