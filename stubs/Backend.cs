@@ -107,7 +107,7 @@ public class DataStorage
 
     public Task UpdateMailState(int id, int state) => Execute("update t_mail set state=@p1 where id=@p0", id, state);
 
-    public Task DeleteMail(int id) => Execute("delete from t_mail where id=@p0", id);
+    public Task DeleteMail(long key, int id) => Execute("delete from t_mail where id=@p0 and receiver=@p1", id, key);
 
     public async Task Poll()
     {

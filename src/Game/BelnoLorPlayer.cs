@@ -184,7 +184,8 @@ namespace BelnoLor
 
         public PlayerInfo Login()
         {
-            if (info.name != null && state.resetDay.Date < DateTime.Today)
+            var reset = DateTime.Today + TimeSpan.Parse(C.每日重置时间);
+            if (info.name != null && state.resetDay < (reset > DateTime.Now ? reset.AddDays(-1) : reset))
                 NewDayReset(DateTime.Now);
             return info;
         }
@@ -677,11 +678,7 @@ namespace BelnoLor
             return mails.Count > 0;
         }
 
-        public async void DeleteMail(int id)
-        {
-            if ((await GetMails()).Any(e => e.id == id))
-                await Game.GameServiceBase.DataStorage.DeleteMail(id);
-        }
+        public void DeleteMail(int id) { Game.GameServiceBase.DataStorage.DeleteMail(Key, id); }
 
         public int BeginAdventure(int taskId)
         {
