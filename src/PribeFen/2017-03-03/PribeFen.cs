@@ -408,7 +408,7 @@ namespace BelnoLor {
             for (int i = allCurrentActivities.Count - 1; i >= 0; --i) {
                 var activity = allCurrentActivities[i];
                 if (activity.modify != 1 && !first) {
-                    var old = olds.FirstOrDefault(o => o.version == activity.id);
+                    var old = olds?.FirstOrDefault(o => o.version == activity.id);
                     if (old != null) {
                         activity.content = old.content;
                         continue;

@@ -1,0 +1,29 @@
+using System;
+using System.Reflection;
+using Backend;
+using BelnoLor;
+using Xunit;
+
+namespace Tests;
+
+public class EventTests
+{
+    [Fact]
+    public void Activity()
+    {
+        var f = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic;
+        Action load = () => Server.Run(async () => { await (dynamic)typeof(PribeFen).GetMethod("LoadAllEvents", f).Invoke(Server.Service, null); return 0; });
+        Func<string> row = () => { var r = Server.Query<EventItemData>("SELECT * FROM t_activities")[0]; return $"{r.state} {r.modify}"; };
+        using var c = new Client();
+        Server.Sql("INSERT INTO t_activities (sid,type,start,end,content) VALUES (1,1,@p0,@p1,'id\r\nint\r\n编号\r\n1\r\n')", DateTime.Today, DateTime.Now.AddDays(1));
+        load();
+        Assert.Equal("1 0", row());
+        int id = (int)c.Call("IGameServiceEvent.GetEventInfo")["events"][0]["version"];
+        Server.Run(() => ((PlayerState)typeof(BelnoLorPlayer).GetField("state", f).GetValue(c.Player)).events[id] = 2);
+        Server.Sql("UPDATE t_activities SET end=@p0", DateTime.Now);
+        ((dynamic)typeof(PribeFen).GetField("_events", f).GetValue(null)).Clear(); // relaunch
+        load();
+        Assert.Equal("2 0", row());
+        Assert.Empty(c.Call("IGameServiceEvent.GetEventInfo")["counts"]);
+    }
+}
