@@ -59,7 +59,7 @@ namespace Tests
                 Server.Run(() => Server.Cmd.SendMail(1, 99999, "5:2").ContinueWith(t => 0));
                 Assert.Equal("5:2", (string)client.Call("IGameService.GetMails")[0]["items"]);
                 Assert.Equal("OnNewMail", (string)client.Notifies.Single()["notify"]);
-                Assert.Empty(Server.Query<Row>("SELECT id FROM t_mail WHERE receiver=@p0", (long)new Backend.PlayerKey(1, 99999)));
+                Assert.Empty(Server.Query<global::Server.Protocol.MailInfoData>("SELECT id FROM t_mail WHERE receiver=@p0", (long)new Backend.PlayerKey(1, 99999)));
             }
         }
 
@@ -83,7 +83,5 @@ namespace Tests
                 Assert.Equal(560, (int)client.Call("IGameService.Login")["gem"]);
             }
         }
-
-        class Row { public int id; }
     }
 }

@@ -815,7 +815,8 @@ namespace BelnoLor
         {
             foreach (var e in events)
                 state.events.Remove(e.info.version);
-            Save();
+            if (save)
+                Save();
         }
         #endregion
 
