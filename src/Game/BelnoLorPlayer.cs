@@ -290,7 +290,7 @@ namespace BelnoLor
             {
                 var cls = DataTable<ActorClassData>.Get(actor.classId);
                 actor.fight = cls.fight + cls.grow * (actor.level - 1 + actor.rank * 5 + actor.skills.Sum())
-                    + Equips.Where(e => e.actorId == actor.id).Sum(e => DataTable<EquipClassData>.Get(e.classId).fight * e.level);
+                    + Equips.Where(e => e.actorId == actor.id).Sum(EquipFight);
             }
             info.fight = Actors.Where(e => e.teamIdx > -1).Sum(e => e.fight);
             Save();
@@ -351,21 +351,23 @@ namespace BelnoLor
 
         void Inlay(ActorData actor, EquipData equip)
         {
-            int slot = DataTable<EquipClassData>.Get(equip.classId).slot;
-            foreach (var old in Equips.Where(e => e.actorId == actor.id && DataTable<EquipClassData>.Get(e.classId).slot == slot))
+            int slot = Slot(equip);
+            foreach (var old in Equips.Where(e => e.actorId == actor.id && Slot(e) == slot))
                 old.actorId = 0;
             equip.actorId = actor.id;
         }
 
         static int EquipFight(EquipData equip) { return DataTable<EquipClassData>.Get(equip.classId).fight * equip.level; }
 
+        static int Slot(EquipData equip) { return DataTable<EquipClassData>.Get(equip.classId).slot; }
+
         public ActorUpgradeResult AutoEquip(int actorId)
         {
             var actor = Actor(actorId);
-            foreach (var slot in Equips.Where(e => e.actorId == 0).GroupBy(e => DataTable<EquipClassData>.Get(e.classId).slot).ToList())
+            foreach (var slot in Equips.Where(e => e.actorId == 0).GroupBy(Slot).ToList())
             {
                 var best = slot.OrderByDescending(EquipFight).First();
-                var worn = Equips.FirstOrDefault(e => e.actorId == actor.id && DataTable<EquipClassData>.Get(e.classId).slot == slot.Key);
+                var worn = Equips.FirstOrDefault(e => e.actorId == actor.id && Slot(e) == slot.Key);
                 if (worn == null || EquipFight(worn) < EquipFight(best))
                     Inlay(actor, best);
             }
@@ -707,7 +709,7 @@ namespace BelnoLor
         #endregion
 
         #region 竞技场
-        PlayerInfoTeam Team() { return new PlayerInfoTeam { info = Info, actors = Actors.Where(e => e.teamIdx > -1).ToList() }; }
+        public PlayerInfoTeam Team() { return new PlayerInfoTeam { info = Info, actors = Actors.Where(e => e.teamIdx > -1).ToList() }; }
 
         ArenaData Arena()
         {

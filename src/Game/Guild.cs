@@ -93,7 +93,7 @@ namespace BelnoLor
             if (store.data.joinType == GuildJoinType.Free)
                 return Join(player.Info);
             if (!store.applies.Any(e => (long)e.info.id == player.Key))
-                store.applies.Add(new PlayerInfoTeam { info = player.Info, actors = player.Actors.Where(e => e.teamIdx > -1).ToList() });
+                store.applies.Add(player.Team());
             Save();
             return true;
         }
