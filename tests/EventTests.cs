@@ -1,7 +1,11 @@
 using System;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Backend;
 using BelnoLor;
+using EasyGame;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests;
@@ -21,9 +25,16 @@ public class EventTests
         int id = (int)c.Call("IGameServiceEvent.GetEventInfo")["events"][0]["version"];
         Server.Run(() => ((PlayerState)typeof(BelnoLorPlayer).GetField("state", f).GetValue(c.Player)).events[id] = 2);
         Server.Sql("UPDATE t_activities SET end=@p0", DateTime.Now);
+        Server.Sql("INSERT INTO t_activities (sid,type,start,end,content) VALUES (1,1,@p0,@p1,'id\r\nint\r\n编号\r\n5\r\n')", DateTime.Today, DateTime.Now.AddDays(1));
         ((dynamic)typeof(PribeFen).GetField("_events", f).GetValue(null)).Clear(); // relaunch
         load();
         Assert.Equal("2 0", row());
         Assert.Empty(c.Call("IGameServiceEvent.GetEventInfo")["counts"]);
+        Assert.NotNull(DataTable<SevenLoginData>.Get(5));
+        Server.Sql("INSERT INTO t_activities (sid,type,start,end,content) VALUES (1,2,@p0,@p1,'id\r\nint\r\n编号\r\n7\r\n')", DateTime.Today, DateTime.Now.AddDays(1));
+        Server.Run(() => Server.Service.UpdateEvent());
+        JToken events = null;
+        for (int i = 0; i < 50 && (events = c.Call("IGameServiceEvent.GetEventInfo")["events"]).Count() < 2; ++i) Thread.Sleep(100);
+        Assert.Equal("5\n 7\n", $"{events[0]["content"]} {events[1]["content"]}");
     }
 }

@@ -22,6 +22,7 @@ public class WarehouseTests : System.IDisposable
         C("UseItem", 1003);
         No("SellItems", 1003, 2, 0);
         C("SellItems", 1003, 1, 0);
+        No("BuyShopItem", 1, 10737419);
         C("BuyShopItem", 1, 1);
         C("BuyShopItem", 2, 1);
         var i = C("Login");

@@ -497,7 +497,7 @@ namespace BelnoLor
             var row = DataTable<ShopItems>.Get(id);
             if (row == null || count <= 0)
                 throw Fail("invalid item");
-            Pay(row.money * count, row.gem * count, row.item + ":" + count);
+            Pay(checked(row.money * count), checked(row.gem * count), row.item + ":" + count);
             return true;
         }
 
@@ -796,11 +796,7 @@ namespace BelnoLor
         #region 活动
         public static void SetServerActivities(int sid, List<EventItem> items)
         {
-            List<EventItem> list;
-            if (!serverEvents.TryGetValue(sid, out list))
-                serverEvents[sid] = list = new List<EventItem>();
-            list.RemoveAll(e => items.Any(i => i.version == e.version));
-            list.AddRange(items);
+            serverEvents[sid] = items;
         }
 
         public EventInfoData EventInfo

@@ -299,8 +299,8 @@ namespace BelnoLor {
             if (currentActivities.Count == 0)
                 return;
 
-            await LoadEventReward(sid, currentActivities, true);
             await LoadEventReward(sid, endEvents, true);
+            await LoadEventReward(sid, currentActivities, true);
 
 
             #region data
@@ -367,7 +367,7 @@ namespace BelnoLor {
                         await LoadEventReward(sid, currentEvt, false);
                         if (newEvt.Count > 0) {
                             await HandleNewActivities(sid, newEvt);
-                            BelnoLorPlayer.SetServerActivities(sid, newEvt.Select(e => ToActivity(e)).ToList());
+                            BelnoLorPlayer.SetServerActivities(sid, GetEventItems(sid));
                         }
 
                         Log.Debug("find newActivities:" + newEvt.Count + " endActivities:" + endEvents.Count + " currentActivities:" + currentEvt.Count);
